@@ -1,11 +1,9 @@
-// Stand-in for a serial device's modem-control lines, preloaded with LD_PRELOAD. A pseudo-terminal
-// refuses TIOCMGET and TIOCMSET with ENOTTY; here the line state is kept as a UART keeps it, so
-// Mono's SerialPort can open the pseudo-terminal that stands in for a COM port.
+// Stand-in for a serial device's modem lines, preloaded with LD_PRELOAD: where a pseudo-terminal
+// refuses TIOCMGET or TIOCMSET, the line state is kept here, as a UART keeps it.
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
-#include <stddef.h>
 #include <sys/ioctl.h>
 
 static int modemLines;
@@ -15,21 +13,21 @@ int ioctl(int fd, unsigned long request, ...)
     static int (*realIoctl)(int, unsigned long, ...);
     va_list args;
     va_start(args, request);
-    void *arg = va_arg(args, void *);
+    int *arg = va_arg(args, int *);
     va_end(args);
-    if (realIoctl == NULL)
+    if (!realIoctl)
     {
-        realIoctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
+        realIoctl = dlsym(RTLD_NEXT, "ioctl");
     }
     int result = realIoctl(fd, request, arg);
     if (result == -1 && errno == ENOTTY && request == TIOCMSET)
     {
-        modemLines = *(int *)arg;
+        modemLines = *arg;
         return 0;
     }
     if (result == -1 && errno == ENOTTY && request == TIOCMGET)
     {
-        *(int *)arg = modemLines;
+        *arg = modemLines;
         return 0;
     }
     return result;

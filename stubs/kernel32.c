@@ -1,6 +1,6 @@
-// Stand-in for the Windows console API in kernel32, SetConsoleCtrlHandler only. SIGINT, SIGQUIT
-// and SIGHUP, the Unix counterparts of Ctrl+C, Ctrl+Break and closing the console, are handed to
-// the handler as CTRL_C_EVENT, CTRL_BREAK_EVENT and CTRL_CLOSE_EVENT on a thread of their own.
+// Stand-in for the Windows console API in kernel32: SetConsoleCtrlHandler only. SIGINT, SIGQUIT and
+// SIGHUP reach the handler as CTRL_C_EVENT, CTRL_BREAK_EVENT and CTRL_CLOSE_EVENT, on a thread of
+// their own; where it returns false, or none is set, the signal's default action follows.
 #include <pthread.h>
 #include <signal.h>
 #include <unistd.h>
@@ -9,12 +9,10 @@ typedef int (*HandlerRoutine)(int ctrlType);
 
 static HandlerRoutine handler;
 static int pipeFds[2] = { -1, -1 };
-static const int signals[] = { SIGINT, SIGQUIT, SIGHUP };
 
 static void onSignal(int sig)
 {
-    // Only the pipe is written here; the handler runs on the dispatch thread.
-    unsigned char b = (unsigned char)sig;
+    unsigned char b = sig;
     write(pipeFds[1], &b, 1);
 }
 
@@ -23,11 +21,9 @@ static void *dispatch(void *unused)
     unsigned char sig;
     while (read(pipeFds[0], &sig, 1) == 1)
     {
-        int ctrlType = sig == SIGINT ? 0 : sig == SIGQUIT ? 1 : 2;
         HandlerRoutine current = handler;
-        if (current == NULL || !current(ctrlType))
+        if (current == NULL || !current(sig == SIGINT ? 0 : sig == SIGQUIT ? 1 : 2))
         {
-            // Not handled: the signal's default action follows.
             signal(sig, SIG_DFL);
             kill(getpid(), sig);
         }
@@ -40,22 +36,12 @@ int SetConsoleCtrlHandler(HandlerRoutine routine, int add)
     if (pipeFds[0] < 0)
     {
         pthread_t thread;
-        struct sigaction action = { 0 };
         pipe(pipeFds);
         pthread_create(&thread, NULL, dispatch, NULL);
-        action.sa_handler = onSignal;
-        for (int i = 0; i < 3; i++)
-        {
-            sigaction(signals[i], &action, NULL);
-        }
+        signal(SIGINT, onSignal);
+        signal(SIGQUIT, onSignal);
+        signal(SIGHUP, onSignal);
     }
-    if (add)
-    {
-        handler = routine;
-    }
-    else if (handler == routine)
-    {
-        handler = NULL;
-    }
+    handler = add ? routine : NULL;
     return 1;
 }

@@ -3,86 +3,41 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using Xunit;
 
 namespace PortMon
 {
-    // Each test runs in a temporary working folder, where the service writes its log. The tests
-    // share one class, so xunit runs them one at a time.
+    // Each test works in a folder of its own, where the log lands; one class, so one at a time.
     public class PortMonTests : IDisposable
     {
-        private readonly string startFolder = Directory.GetCurrentDirectory();
-        private readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        private readonly string logPath;
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
+        private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         private Process device;
 
         public PortMonTests()
         {
-            Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
-            logPath = Path.Combine(folder, "c:\\portlog.txt");
         }
 
         public void Dispose()
         {
-            if (device != null)
-            {
-                device.Kill();
-            }
-            Directory.SetCurrentDirectory(startFolder);
+            device?.Kill();
             Directory.Delete(folder, true);
         }
 
-        private string Log
-        {
-            get { return File.Exists(logPath) ? File.ReadAllText(logPath) : ""; }
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
+        private string Log => File.Exists("c:\\portlog.txt") ? File.ReadAllText("c:\\portlog.txt") : "";
 
         // The socat pair that stands in for the device: what is written to "device" arrives on port.
         private void StartDevice(string port)
         {
             device = Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=device");
-            WaitFor(() => File.Exists(port) && File.Exists("device"));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(port) && File.Exists("device"), 10000));
         }
 
         private static object Invoke(Type type, object target, string name, params object[] args)
         {
-            MethodInfo method = type.GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic, null, Type.GetTypeArray(args), null);
-            try
-            {
-                return method.Invoke(target, args);
-            }
-            catch (TargetInvocationException e)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
-        }
-
-        private static void Signal(string name, int pid)
-        {
-            Process.Start("kill", "-" + name + " " + pid).WaitForExit();
-        }
-
-        // Writes text to the device and raises DataReceived on the port, as .NET Framework does;
-        // Mono never raises it.
-        private static void Receive(SerialPort port, string text)
-        {
-            File.WriteAllText("device", text);
-            WaitFor(() => port.BytesToRead == text.Length);
-            object e = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SerialData.Chars }, null);
-            Invoke(typeof(SerialPort), port, "OnDataReceived", e);
+            return type.GetMethod(name, Hidden, null, Type.GetTypeArray(args), null).Invoke(target, args);
         }
 
         [Fact]
@@ -90,36 +45,28 @@ namespace PortMon
         {
             StartDevice("COM3");
             string exe = typeof(PortMon).Assembly.Location;
-            ProcessStartInfo info = new ProcessStartInfo("mono-service", "-d:" + folder + " -l:" + folder + "/lock --no-daemon " + exe);
-            info.UseShellExecute = false;
+            ProcessStartInfo info = new ProcessStartInfo("mono-service", "-d:" + folder + " -l:lock --no-daemon " + exe) { UseShellExecute = false };
             info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Path.GetDirectoryName(exe), "libcomport.so");
-            using (Process host = Process.Start(info))
-            {
-                WaitFor(() => Log.Contains("#Service started"));
-                string names = "";
-                foreach (string name in SerialPort.GetPortNames())
-                {
-                    names += "<" + name + ">\r\n";
-                }
-                Assert.StartsWith(names + "#Service started on port COM3 at ", Log);
+            Process host = Process.Start(info);
+            Assert.True(SpinWait.SpinUntil(() => Log.Contains("#Service started"), 10000));
+            string names = string.Concat(Array.ConvertAll(SerialPort.GetPortNames(), name => "<" + name + ">\r\n"));
+            Assert.StartsWith(names + "#Service started on port COM3 at ", Log);
 
-                // The console control handler takes CTRL_CLOSE_EVENT, so the service keeps running.
-                Signal("HUP", host.Id);
-                Thread.Sleep(1000);
-                Assert.False(host.HasExited);
-
-                Signal("TERM", host.Id);
-                Assert.True(host.WaitForExit(10000));
-                Assert.Equal(0, host.ExitCode);
-            }
+            // The console control handler takes SIGHUP's CTRL_CLOSE_EVENT.
+            Process.Start("kill", "-HUP " + host.Id).WaitForExit();
+            Thread.Sleep(1000);
+            Assert.False(host.HasExited);
+            Process.Start("kill", "-TERM " + host.Id).WaitForExit();
+            Assert.True(host.WaitForExit(10000));
+            Assert.Equal(0, host.ExitCode);
             Assert.Contains("#Service stopped at ", Log);
         }
 
         [Fact]
         public void PortThatFailsToOpenLeavesNoStartEntry()
         {
-            PortMon service = new PortMon();
-            Assert.ThrowsAny<IOException>(() => Invoke(typeof(PortMon), service, "OnStart", (object)new[] { Path.Combine(folder, "missing") }));
+            Exception e = Assert.Throws<TargetInvocationException>(() => Invoke(typeof(PortMon), new PortMon(), "OnStart", (object)new[] { folder + "/missing" }));
+            Assert.IsAssignableFrom<IOException>(e.InnerException);
             Assert.DoesNotContain("#Service started", Log);
         }
 
@@ -138,13 +85,16 @@ namespace PortMon
             StartDevice("COM7");
             PortMon service = new PortMon();
             Invoke(typeof(PortMon), service, "OnStart", (object)new[] { "COM7" });
-            SerialPort port = (SerialPort)typeof(PortMon).GetField("myComPort", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service);
-
-            Receive(port, "first\r\nsecond\npar");
-            Receive(port, "tial\n");
+            SerialPort port = (SerialPort)typeof(PortMon).GetField("myComPort", Hidden).GetValue(service);
+            foreach (string text in new[] { "first\r\nsecond\npar", "tial\n" })
+            {
+                // Mono never raises DataReceived; .NET Framework does once the bytes arrive.
+                File.WriteAllText("device", text);
+                Assert.True(SpinWait.SpinUntil(() => port.BytesToRead == text.Length, 10000));
+                Invoke(typeof(SerialPort), port, "OnDataReceived", Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), Hidden, null, new object[] { SerialData.Chars }, null));
+            }
             Invoke(typeof(PortMon), service, "OnStop");
-
-            Assert.Matches("#Service started on port COM7 at [^\r\n]*\r\nfirst,date=[^\r\n]*\r\nsecond,date=[^\r\n]*\r\npartial,date=[^\r\n]*\r\n#Service stopped at ", Log);
+            Assert.Matches("#Service started on port COM7 at .*\r\nfirst,date=[^\r]*\r\nsecond,date=[^\r]*\r\npartial,date=[^\r]*\r\n#Service stopped at ", Log);
         }
     }
 }
