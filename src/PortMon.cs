@@ -98,9 +98,8 @@ namespace PortMon
             string[] lst = bfr.Split('\n');
             for (int i = 0; i < lst.Length - 1; i++)
             {
-                // A '\r' before the '\n' stays at the end of lst[i], so it lands ahead of
-                // ",date=".
-                string entry = lst[i] + ",date=" + DateTime.Now.ToString() + "\r\n";
+                // The '\r' of a CR LF ending is dropped, so it does not land ahead of ",date=".
+                string entry = lst[i].TrimEnd('\r') + ",date=" + DateTime.Now.ToString() + "\r\n";
                 File.AppendAllText("c:\\portlog.txt", entry);
             }
             return lst[lst.Length - 1];
