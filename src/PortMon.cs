@@ -91,11 +91,10 @@ namespace PortMon
         }
         protected string splitStr(string ins)
         {
-            string bfr = ins;
             // Every piece but the last ends with a newline and is logged; the last is an
             // unterminated remainder. For "a\nb\nc" it logs "a" and "b" and returns "c"; for "a\n"
             // it returns "".
-            string[] lst = bfr.Split('\n');
+            string[] lst = ins.Split('\n');
             for (int i = 0; i < lst.Length - 1; i++)
             {
                 // The '\r' of a CR LF ending is dropped, so it does not land ahead of ",date=".
